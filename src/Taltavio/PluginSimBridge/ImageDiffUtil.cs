@@ -12,7 +12,7 @@ namespace Taltavio.PluginSimBridge
     /// <summary>
     /// Compares two image files of the display size and groups differing pixels into rectangles.
     /// </summary>
-    public class ImageDiffUtil
+    public class ImageDiffUtil : IDisposable
     {
         private Bitmap image1;
         private Bitmap image2;
@@ -98,8 +98,9 @@ namespace Taltavio.PluginSimBridge
                     var right = cluster.Max(p => p.X);
                     var top = cluster.Min(p => p.Y);
                     var bottom = cluster.Max(p => p.Y);
-                    // A single point or line still gets width and height of at least 1; boxes
-                    // cover right - left, one short of the last column.
+                    // A single point or line still gets width and height of at least 1; the
+                    // box the distance is measured to ends at the last column and row, and the
+                    // rectangle returned covers them.
                     var width = Math.Max(right - left, 1);
                     var height = Math.Max(bottom - top, 1);
                     var clusterBox = new Rectangle(left, top, width, height);
@@ -109,7 +110,7 @@ namespace Taltavio.PluginSimBridge
                     joiningPoints.ForEach(point => differentPixels.Remove(point));
                     if (joiningPoints.Count == 0)
                     {
-                        rectangles.Add(clusterBox);
+                        rectangles.Add(new Rectangle(left, top, right - left + 1, bottom - top + 1));
                         break;
                     }
                     cluster.AddRange(joiningPoints);
@@ -129,6 +130,15 @@ namespace Taltavio.PluginSimBridge
             var yDistance = Math.Max(rect.Top - p.Y, 0);
             yDistance = Math.Max(yDistance, p.Y - rect.Bottom);
             return xDistance * xDistance + yDistance * yDistance;
+        }
+
+        /// <summary>
+        /// Releases both images, so their files can be written again.
+        /// </summary>
+        public void Dispose()
+        {
+            image1.Dispose();
+            image2.Dispose();
         }
 
     }

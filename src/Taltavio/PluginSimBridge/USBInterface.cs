@@ -16,7 +16,6 @@ using SimHub.LibUsbNative.Interop.Windows;
 using SimHub.Plugins.ProfilesCommon;
 using SimHub.Plugins.DataPlugins.RGBDriver;
 using SimHub.Plugins.DataPlugins.RGBDriver.Settings;
-using Taltavio.PluginSimBridge.libusbWindows;
 using Color = System.Drawing.Color;
 
 namespace Taltavio.PluginSimBridge
@@ -522,7 +521,7 @@ namespace Taltavio.PluginSimBridge
                     // The erase command is sent again every 10 s until ERASE_OK arrives, leaving
                     // the device time to erase.
                     byte[] buf = new byte[20];
-                    buf[0] = (byte)SWM32_CMD.ERASE;
+                    buf[0] = (byte)SWM32_CMD.ERASE_START;
                     SwmOtaWrite(buf);
 
                     Thread.Sleep(10000);
@@ -530,7 +529,7 @@ namespace Taltavio.PluginSimBridge
                 else if (updata_status == UPDATA_Status.updata_swm32s_write)
                 {
                     byte[] buf = new byte[20];
-                    buf[0] = (byte)SWM32_CMD.WRITE;
+                    buf[0] = (byte)SWM32_CMD.WRITE_START;
                     SwmOtaWrite(buf);
                 }
                 else if (updata_status == UPDATA_Status.updata_swm32s_ucode)
@@ -564,7 +563,7 @@ namespace Taltavio.PluginSimBridge
                     str = get_length + str + " " + checksum;
                     // The command byte is followed by the chunk index within the page as a
                     // little-endian 16-bit value.
-                    byte[] cmd = { (byte)SWM32_CMD.W_UCODE, (byte)(swm32s_ucode_index & 0xff), (byte)((swm32s_ucode_index >> 8) & 0xff) };
+                    byte[] cmd = { (byte)SWM32_CMD.W_UCODE_START, (byte)(swm32s_ucode_index & 0xff), (byte)((swm32s_ucode_index >> 8) & 0xff) };
                     byte[] strbyte = System.Text.Encoding.ASCII.GetBytes(str);
                     strbyte = cmd.Concat(strbyte).ToArray();
                     SwmOtaWrite(strbyte);
@@ -589,7 +588,7 @@ namespace Taltavio.PluginSimBridge
                     // The copy command is resent every 100 ms until readDataThread sees COPY_OK or
                     // COPY_ERROR.
                     pagestr = pagestr.PadRight(19, (char)0x00);
-                    byte[] cmd = { (byte)SWM32_CMD.COPY };
+                    byte[] cmd = { (byte)SWM32_CMD.COPY_START };
                     byte[] pagestrbyte = System.Text.Encoding.ASCII.GetBytes(pagestr);
                     pagestrbyte = cmd.Concat(pagestrbyte).ToArray();
                     SwmOtaWrite(pagestrbyte);
@@ -1342,10 +1341,8 @@ namespace Taltavio.PluginSimBridge
                             break;
                     }
 
-                    // Slot 10 increments sent_tick to 11, so this reset at 10 only catches the
-                    // value after slot 9; after slot 10 the switch matches no case until sent_tick
-                    // wraps as a uint.
-                    if (sent_tick == 10)
+                    // The cycle starts again once slot 10 has been sent.
+                    if (sent_tick == 11)
                     {
                         sent_tick = 0;
                     }

@@ -1,0 +1,6 @@
+namespace Taltavio.PluginSimBridge
+{
+    public class DashboardInterface
+    {
+    }
+}

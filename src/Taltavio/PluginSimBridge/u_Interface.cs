@@ -1,0 +1,6 @@
+namespace Taltavio.PluginSimBridge
+{
+    public class u_Interface
+    {
+    }
+}
