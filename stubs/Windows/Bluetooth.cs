@@ -146,9 +146,11 @@ namespace Windows.Devices.Enumeration
     /// <summary>With no adapter there is nothing to find: a started watcher only completes.</summary>
     public class DeviceWatcher
     {
+#pragma warning disable CS0067 // no device is ever found, added, updated or removed
         public event TypedEventHandler<DeviceWatcher, DeviceInformation> Added;
         public event TypedEventHandler<DeviceWatcher, DeviceInformationUpdate> Updated;
         public event TypedEventHandler<DeviceWatcher, DeviceInformationUpdate> Removed;
+#pragma warning restore CS0067
         public event TypedEventHandler<DeviceWatcher, object> EnumerationCompleted;
         public event TypedEventHandler<DeviceWatcher, object> Stopped;
 
@@ -194,7 +196,9 @@ namespace Windows.Devices.Bluetooth
 
     public class BluetoothLEDevice : IDisposable
     {
+#pragma warning disable CS0067 // no device is ever reached, so its status never changes
         public event TypedEventHandler<BluetoothLEDevice, object> ConnectionStatusChanged;
+#pragma warning restore CS0067
 
         public BluetoothConnectionStatus ConnectionStatus { get; internal set; }
 
@@ -213,7 +217,6 @@ namespace Windows.Devices.Bluetooth
 
         public void Dispose()
         {
-            ConnectionStatusChanged = null;
         }
     }
 }
