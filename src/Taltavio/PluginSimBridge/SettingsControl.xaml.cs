@@ -1090,8 +1090,10 @@ namespace Taltavio.PluginSimBridge
                     last_xf1p_connection = xf1p_connection;
 
                     // Polls about every 10 ms while the page is shown, and once a second while it
-                    // is hidden.
-                    if (SHSectionPlugin.IsVisible == true)
+                    // is hidden. The page is read on the UI thread, which owns it.
+                    bool page_visible = false;
+                    Application.Current.Dispatcher.Invoke(new Action(() => { page_visible = SHSectionPlugin.IsVisible; }));
+                    if (page_visible == true)
                     {
                         Thread.Sleep(10);
                     }
