@@ -526,13 +526,13 @@ namespace Taltavio.PluginSimBridge
             UpdateFlag = false;
             readDataThreadFlag = false;
             update_while_flag = false;
-            JoinThread(dashThread);
-            JoinThread(ledThread);
-            JoinThread(uiUpdateThread);
-            JoinThread(dataReadingThread);
+            MyGameData.JoinThread(dashThread);
+            MyGameData.JoinThread(ledThread);
+            MyGameData.JoinThread(uiUpdateThread);
+            MyGameData.JoinThread(dataReadingThread);
             if (fwUpdateThread != null)
             {
-                JoinThread(fwUpdateThread);
+                MyGameData.JoinThread(fwUpdateThread);
             }
 
             write(new byte[] { (byte)frameHeader.show_poweroff_logo });
@@ -593,26 +593,6 @@ namespace Taltavio.PluginSimBridge
             version = 0;
         }
 
-        /// <summary>
-        /// Waits for a worker thread while still running the dispatcher: a worker may be waiting in
-        /// Dispatcher.Invoke for this (UI) thread, which a plain Join would block for good.
-        /// </summary>
-        private void JoinThread(Thread thread)
-        {
-            while (thread.Join(10) == false)
-            {
-                DispatcherFrame frame = new DispatcherFrame();
-                Dispatcher.CurrentDispatcher.BeginInvoke(DispatcherPriority.Background, new DispatcherOperationCallback(ExitFrame), frame);
-                Dispatcher.PushFrame(frame);
-            }
-        }
-
-        private object ExitFrame(object frame)
-        {
-            ((DispatcherFrame)frame).Continue = false;
-            return null;
-        }
-
         private void Select_Click(object sender, RoutedEventArgs e)
         {
             Microsoft.Win32.OpenFileDialog openFileDialog = new Microsoft.Win32.OpenFileDialog();
@@ -639,7 +619,7 @@ namespace Taltavio.PluginSimBridge
             if (fwUpdateThread != null)
             {
                 update_while_flag = false;
-                JoinThread(fwUpdateThread);
+                MyGameData.JoinThread(fwUpdateThread);
             }
             updata_status = UPDATA_Status.init;
 

@@ -66,6 +66,19 @@ namespace Taltavio.PluginSimBridge
         }
 
         /// <summary>
+        /// Waits for a worker thread to end. The device interfaces end on the UI thread, where a
+        /// worker waiting in Dispatcher.Invoke would never return, so the UI queue is run between
+        /// short waits; Background is below the workers' Normal calls, so those run first.
+        /// </summary>
+        public static void JoinThread(System.Threading.Thread thread)
+        {
+            while (!thread.Join(10))
+            {
+                System.Windows.Application.Current.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, new Action(() => { }));
+            }
+        }
+
+        /// <summary>
         /// uuencode编码算法
         /// 主要用于USB数组前期处理
         /// </summary>

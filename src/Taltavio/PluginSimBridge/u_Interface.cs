@@ -240,12 +240,12 @@ namespace Taltavio.PluginSimBridge
             readDataThreadFlag = false;
             update_while_flag = false;
 
-            JoinThread(updateThread);
-            JoinThread(uiUpdateThread);
-            JoinThread(dataReadingThread);
+            MyGameData.JoinThread(updateThread);
+            MyGameData.JoinThread(uiUpdateThread);
+            MyGameData.JoinThread(dataReadingThread);
             if (fwUpdateThread != null)
             {
-                JoinThread(fwUpdateThread);
+                MyGameData.JoinThread(fwUpdateThread);
             }
 
             // Disposed only now, since Update reads the driver until it has stopped.
@@ -272,19 +272,6 @@ namespace Taltavio.PluginSimBridge
             updata_bar.Value = 0;
             updata_info.Content = "0/0";
             version = 0;
-        }
-
-        /// <summary>
-        /// Waits for a worker thread to end. End runs on the UI thread, where a worker waiting in
-        /// Dispatcher.Invoke would never return, so the UI queue is run between short waits.
-        /// </summary>
-        private void JoinThread(Thread thread)
-        {
-            while (!thread.Join(10))
-            {
-                // Background is below the workers' Normal calls, so those run before this returns.
-                Application.Current.Dispatcher.Invoke(DispatcherPriority.Background, new Action(() => { }));
-            }
         }
 
         private void Select_Click(object sender, RoutedEventArgs e)
@@ -322,7 +309,7 @@ namespace Taltavio.PluginSimBridge
             if (fwUpdateThread != null)
             {
                 update_while_flag = false;
-                JoinThread(fwUpdateThread);
+                MyGameData.JoinThread(fwUpdateThread);
             }
 
             // The archive holds the one image of the XF1-USB.
