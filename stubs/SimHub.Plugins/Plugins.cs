@@ -1,5 +1,6 @@
-// Stand-in for SimHub's plug-in interfaces and PluginManager (SimHub is the host program and is not
-// rebuilt): a table of properties the host fills, a storage folder, and what a plug-in registers.
+// Stand-in for SimHub's plug-in API (SimHub is the host program and is not rebuilt): the plug-in
+// interfaces and attributes; PluginManager with a table of properties the host fills, a storage
+// folder and what a plug-in registers; the game state; the log, handed on to log4net.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
