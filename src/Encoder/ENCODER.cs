@@ -159,8 +159,9 @@ namespace Encoder
                 {
                     if (RGB555_spec_add != true)
                     { 
-                        /* Out of output buffer space? */
-                        if (iOutLocalPtr >= iOutSizeLimit)
+                        /* Out of output buffer space? A pending run is written ahead of the
+                           next pixel: a byte per 1024 pixels and up to 8 more. */
+                        if (iOutLocalPtr + ((run > 0) ? (run >> 10) + 8 : 0) >= iOutSizeLimit)
                         {
                             return 6;
                         }
@@ -168,9 +169,12 @@ namespace Encoder
                         curr = Convert.ToUInt16((s[2 * j1 + 1] << 8) + s[2 * j1]);
 
                         j1 = (Int32)(j1 + 1);
-                        // Look-ahead read; on the last pixel this reads two bytes past the chunk,
-                        // so s must extend beyond it.
-                        j2 = Convert.ToUInt16((s[2 * j1 + 1] << 8) + s[2 * j1]);
+                        // Look-ahead read; the last pixel of the chunk has none, and j2 is then
+                        // not used.
+                        if (j1 < unpack_counter)
+                        {
+                            j2 = Convert.ToUInt16((s[2 * j1 + 1] << 8) + s[2 * j1]);
+                        }
                     }
                     
                     /* 2.1 Check if current pixel = previous pixel*/

@@ -117,15 +117,14 @@ namespace bluetoothLE
                                 adapter = asyncInfo.GetResults();
                                 if (adapter != null && adapter.IsLowEnergySupported) {
                                     // The watcher is created only while deviceWatcher is null.
-                                    // Later passes leave a running watcher alone, and
-                                    // isAdapterConnected keeps its value. If
+                                    // Later passes leave a running watcher alone. If
                                     // ConnectToSelectedDevice drops the watcher, the next pass
                                     // starts a new one.
                                     if (deviceWatcher == null) {
                                         /* BLE device watcher start !!! */
                                         StartBleDeviceWatcher();
-                                        isAdapterConnected = true;
                                     }
+                                    isAdapterConnected = true;
                                 }
                                 else {
                                     /* No BLE device */
@@ -337,16 +336,21 @@ namespace bluetoothLE
                     switch (asyncStatus) {
                         case AsyncStatus.Completed:
                             if (asyncInfo.GetResults() != null) {
-                                // BluetoothLEDevice object is created successfully.
+                                // BluetoothLEDevice object is created successfully. The device of
+                                // an earlier attempt is released before it is replaced.
+                                if (CurrentDevice != null && CurrentDevice != asyncInfo.GetResults()) {
+                                    CurrentDevice.ConnectionStatusChanged -= CurrentDevice_ConnectionStatusChanged;
+                                    CurrentDevice.Dispose();
+                                }
                                 CurrentDevice = asyncInfo.GetResults();
                                 CurrentDevice.ConnectionStatusChanged += CurrentDevice_ConnectionStatusChanged;
                                 FindService();
                                 break;
                             }
                             else {
-                                // A null device stops and drops the watcher. The next poll pass
-                                // that finds an LE adapter then starts a fresh one.
-                                deviceWatcher.Stop();
+                                // A null device stops and drops the watcher, if one runs. The next
+                                // poll pass that finds an LE adapter then starts a fresh one.
+                                deviceWatcher?.Stop();
                                 deviceWatcher = null;
                                 break;
                             }
@@ -380,6 +384,9 @@ namespace bluetoothLE
                                 else if (service.Uuid.Equals(ble_ota_service_guid)) {
                                     CurrentOtaService = service;
                                     SetOpteron(CurrentOtaService.GetCharacteristics(ble_ota_characteristics_guid)[0]);
+                                }
+                                else {
+                                    service.Dispose();
                                 }
                             }
                             break;
@@ -437,9 +444,11 @@ namespace bluetoothLE
         /// status is not acted on. Data is dropped when no write characteristic is held.
         /// </summary>
         public void Write(byte[] data) {
-            if (CurrentWriteCharacteristic != null) {
+            // Read once, since the poll thread may clear the field for rediscovery.
+            GattCharacteristic characteristic = CurrentWriteCharacteristic;
+            if (characteristic != null) {
                 // BT_Code: Writes the value from the buffer to the characteristic.
-                CurrentWriteCharacteristic.WriteValueAsync(CryptographicBuffer.CreateFromByteArray(data), GattWriteOption.WriteWithoutResponse).
+                characteristic.WriteValueAsync(CryptographicBuffer.CreateFromByteArray(data), GattWriteOption.WriteWithoutResponse).
                     Completed = new AsyncOperationCompletedHandler<GattCommunicationStatus>(
                     (asyncInfo, asyncStatus) => {
                         switch (asyncStatus) {
@@ -456,9 +465,10 @@ namespace bluetoothLE
         /// Same as Write, but targets the OTA characteristic.
         /// </summary>
         public void OtaWrite(byte[] data) {
-            if (CurrentOtaWriteCharacteristic != null) {
+            GattCharacteristic characteristic = CurrentOtaWriteCharacteristic;
+            if (characteristic != null) {
                 // BT_Code: Writes the value from the buffer to the characteristic.
-                CurrentOtaWriteCharacteristic.WriteValueAsync(CryptographicBuffer.CreateFromByteArray(data), GattWriteOption.WriteWithoutResponse).
+                characteristic.WriteValueAsync(CryptographicBuffer.CreateFromByteArray(data), GattWriteOption.WriteWithoutResponse).
                     Completed = new AsyncOperationCompletedHandler<GattCommunicationStatus>(
                     (asyncInfo, asyncStatus) => {
                         switch (asyncStatus) {

@@ -11,10 +11,11 @@ namespace Taltavio.PluginSimBridge.Tests
         private const ushort A = 0xF800; // pure red, slot 4
         private const ushort B = 0x001F; // pure blue, slot 7
 
-        // Pixels as little-endian RGB565 bytes, plus one spare pixel for the look-ahead read.
-        private static byte[] Pixels(IEnumerable<ushort> pixels, ushort spare = 0)
+        // Pixels as little-endian RGB565 bytes, sized exactly to them unless a spare pixel is
+        // given after them: encode reads none past the count it is given.
+        private static byte[] Pixels(IEnumerable<ushort> pixels, ushort? spare = null)
         {
-            return pixels.Concat(new[] { spare })
+            return pixels.Concat(spare.HasValue ? new[] { spare.Value } : new ushort[0])
                 .SelectMany(p => new[] { (byte)p, (byte)(p >> 8) }).ToArray();
         }
 
@@ -137,7 +138,7 @@ namespace Taltavio.PluginSimBridge.Tests
 
             var output = new byte[4096];
             var encoder = new Encoder.ENCODER((ushort)image.Length, 1, 16, ref output, output.Length);
-            byte[] first = Pixels(image.Take(split), spare: image[split]);
+            byte[] first = Pixels(image.Take(split));
             byte[] second = Pixels(image.Skip(split));
             Assert.Equal(0, encoder.encode(ref first, split));
             Assert.Equal(1, encoder.encode(ref second, image.Length - split));

@@ -23,10 +23,12 @@ namespace Taltavio.PluginSimBridge.Tests
         }
 
         // Writes a 480x272 32bpp ARGB PNG of the background colour with the given pixels changed.
-        private string Png(string name, params (int x, int y, Color c)[] pixels)
+        private string Png(string name, params (int x, int y, Color c)[] pixels) => Png(name, 480, pixels);
+
+        private string Png(string name, int width, params (int x, int y, Color c)[] pixels)
         {
             string path = Path.Combine(folder, name);
-            using (var bitmap = new Bitmap(480, 272, PixelFormat.Format32bppArgb))
+            using (var bitmap = new Bitmap(width, 272, PixelFormat.Format32bppArgb))
             {
                 using (var g = Graphics.FromImage(bitmap))
                     g.Clear(Background);
@@ -60,6 +62,20 @@ namespace Taltavio.PluginSimBridge.Tests
             {
                 Assert.Equal(new[] { new Point(5, 7), new Point(6, 7), new Point(7, 7) },
                     util.GetDiffPixels().ToArray());
+            }
+        }
+
+        // Images of different widths are compared over the width they share, each read with
+        // its own row length.
+        [Fact]
+        public void GetDiffPixels_ReadsEachImageWithItsOwnRowLength()
+        {
+            string before = Png("a.png");
+            string after = Png("b.png", 470, (5, 7, Color.Black));
+
+            using (var util = new ImageDiffUtil(before, after))
+            {
+                Assert.Equal(new[] { new Point(5, 7) }, util.GetDiffPixels().ToArray());
             }
         }
 

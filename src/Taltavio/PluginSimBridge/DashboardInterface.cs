@@ -1225,12 +1225,11 @@ namespace Taltavio.PluginSimBridge
         }
 
         /// <summary>
-        /// Reduces a rectangle of the frame to RGB565, two little-endian bytes a pixel, with one
-        /// spare pixel at the end: ENCODER.encode reads one pixel past the count it is given.
+        /// Reduces a rectangle of the frame to RGB565, two little-endian bytes a pixel.
         /// </summary>
         private byte[] ToRgb565(int[] argb, Rectangle rect, bool dithering)
         {
-            byte[] pixels = new byte[(rect.Width * rect.Height + 1) * 2];
+            byte[] pixels = new byte[rect.Width * rect.Height * 2];
             int i = 0;
             for (int y = rect.Top; y < rect.Bottom; y++)
             {

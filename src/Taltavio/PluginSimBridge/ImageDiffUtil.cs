@@ -53,16 +53,17 @@ namespace Taltavio.PluginSimBridge
             {
                 for (int x = 0; x < minWidth; x++)
                 {
-                    // Assumes 4 bytes per pixel in B,G,R,A order and uses image1's stride for
-                    // both; alpha is not compared.
+                    // Assumes 4 bytes per pixel in B,G,R,A order; each image is read with its
+                    // own stride, and alpha is not compared.
                     int pixelIndex = (y * img1Data.Stride) + (x * 4);
+                    int pixelIndex2 = (y * img2Data.Stride) + (x * 4);
 
                     if (Marshal.ReadByte(img1Data.Scan0, pixelIndex + 2) !=
-                        Marshal.ReadByte(img2Data.Scan0, pixelIndex + 2) ||  // Red
+                        Marshal.ReadByte(img2Data.Scan0, pixelIndex2 + 2) ||  // Red
                         Marshal.ReadByte(img1Data.Scan0, pixelIndex + 1) !=
-                        Marshal.ReadByte(img2Data.Scan0, pixelIndex + 1) ||  // Green
+                        Marshal.ReadByte(img2Data.Scan0, pixelIndex2 + 1) ||  // Green
                         Marshal.ReadByte(img1Data.Scan0, pixelIndex + 0) !=
-                        Marshal.ReadByte(img2Data.Scan0, pixelIndex + 0))   // Blue
+                        Marshal.ReadByte(img2Data.Scan0, pixelIndex2 + 0))   // Blue
                     {
                         differentPixels.Add(new Point(x, y));
                     }
@@ -73,6 +74,7 @@ namespace Taltavio.PluginSimBridge
 
             image1.UnlockBits(img1Data);
             image2.UnlockBits(img2Data);
+            bitmap_result.Dispose();
             return differentPixels;
         }
 

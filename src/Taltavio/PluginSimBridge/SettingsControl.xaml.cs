@@ -91,9 +91,15 @@ namespace Taltavio.PluginSimBridge
             this.finder_flag = false;
             this.reader_flag = false;
 
+            xf1s_usb_device_Joystick?.Dispose();
             xf1s_usb_device_Joystick = null;
+            xf1s_ble_device_Joystick?.Dispose();
             xf1s_ble_device_Joystick = null;
+            xf1p_usb_device_Joystick?.Dispose();
             xf1p_usb_device_Joystick = null;
+            xf1u_usb_device_Joystick?.Dispose();
+            xf1u_usb_device_Joystick = null;
+            ddu_device_Joystick?.Dispose();
             ddu_device_Joystick = null;
         }
 
@@ -335,9 +341,10 @@ namespace Taltavio.PluginSimBridge
         {
             while(finder_flag)
             {
+                DirectInput directInput = null;
                 try
                 {
-                    var directInput = new DirectInput();
+                    directInput = new DirectInput();
                     foreach (var device in directInput.GetDevices(DeviceClass.GameControl, DeviceEnumerationFlags.AllDevices))
                     {
                         // Matches on a fragment of the product GUID's text form. Guid.ToString
@@ -408,10 +415,10 @@ namespace Taltavio.PluginSimBridge
                 }
                 catch (Exception e)
                 {
-                    // The error is logged and the pass restarts at once, without the 2 second
-                    // pause below.
+                    // The error is logged, this pass's DirectInput is released and the pass
+                    // restarts after the 2 second pause below.
                     SimHub.Logging.Current.Error(e);
-                    continue;
+                    directInput?.Dispose();
                 }
                 
                 System.Threading.Thread.Sleep(2000);

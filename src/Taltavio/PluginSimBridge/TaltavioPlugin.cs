@@ -289,9 +289,9 @@ namespace Taltavio.PluginSimBridge
 
                     if (curGame == "F12018" || curGame == "F12019" || curGame == "F12020" || curGame == "F12021" || curGame == "F12022")
                     {
-                        // The setup value is read as a byte and packed as (value * 10) + 250,
-                        // using the same clamp as brake bias.
-                        double diff_bias = (byte)pluginManager.GetPropertyValue("DataCorePlugin.GameRawData.PlayerCarSetup.m_onThrottle");
+                        // The setup value, a percentage read as a byte, is sent relative to 50
+                        // and packed like brake bias, with the same clamp.
+                        double diff_bias = (byte)pluginManager.GetPropertyValue("DataCorePlugin.GameRawData.PlayerCarSetup.m_onThrottle") - 50;
 
                         if (diff_bias == -50)
                         {
@@ -329,7 +329,7 @@ namespace Taltavio.PluginSimBridge
 
                         // This repeats the diff-bias packing from the earlier F1 block with the
                         // same inputs, so both writes give the same result.
-                        double diff_bias = (byte)pluginManager.GetPropertyValue("DataCorePlugin.GameRawData.PlayerCarSetup.m_onThrottle");
+                        double diff_bias = (byte)pluginManager.GetPropertyValue("DataCorePlugin.GameRawData.PlayerCarSetup.m_onThrottle") - 50;
 
                         if (diff_bias == -50)
                         {
@@ -959,41 +959,41 @@ namespace Taltavio.PluginSimBridge
 
             this.AddEvent("DashAction");
             // The actions call the current interface instance when they fire, so they follow any
-            // interface that is created again later.
-            this.AddAction("NextDashAction", (a, b) => { MyGameData.dash.NextDashAction(); });
-            this.AddAction("PreviousDashAction", (a, b) => { MyGameData.dash.PreviousDashAction(); });
-            this.AddAction("NextScreenAction", (a, b) => { MyGameData.dash.NextScreenAction(); });
-            this.AddAction("PreviousScreenAction", (a, b) => { MyGameData.dash.PreviousScreenAction(); });
-            this.AddAction("FirstScreenAction", (a, b) => { MyGameData.dash.FirstScreenAction(); });
-            this.AddAction("AAction", (a, b) => { MyGameData.dash.AAction(); });
-            this.AddAction("BAction", (a, b) => { MyGameData.dash.BAction(); });
-            this.AddAction("CAction", (a, b) => { MyGameData.dash.CAction(); });
-            this.AddAction("DAction", (a, b) => { MyGameData.dash.DAction(); });
-            this.AddAction("BrighnessUpAction", (a, b) => { MyGameData.dash.BrighnessUpAction(); });
-            this.AddAction("BrighnessDownAction", (a, b) => { MyGameData.dash.BrighnessDownAction(); });
-            this.AddAction("LedUpAction", (a, b) => { MyGameData.dash.LedUpAction(); });
-            this.AddAction("LedDownAction", (a, b) => { MyGameData.dash.LedDownAction(); });
-            this.AddAction("ClutchModeAction", (a, b) => { MyGameData.dash.ClutchModeAction(); });
-            this.AddAction("BitepointUpAction", (a, b) => { MyGameData.dash.BitepointUpAction(); });
-            this.AddAction("BitepointDownAction", (a, b) => { MyGameData.dash.BitepointDownAction(); });
-            this.AddAction("OptionModeAction", (a, b) => { MyGameData.dash.OptionModeAction(); });
+            // interface that is created again later, and do nothing while its tab is off.
+            this.AddAction("NextDashAction", (a, b) => { MyGameData.dash?.NextDashAction(); });
+            this.AddAction("PreviousDashAction", (a, b) => { MyGameData.dash?.PreviousDashAction(); });
+            this.AddAction("NextScreenAction", (a, b) => { MyGameData.dash?.NextScreenAction(); });
+            this.AddAction("PreviousScreenAction", (a, b) => { MyGameData.dash?.PreviousScreenAction(); });
+            this.AddAction("FirstScreenAction", (a, b) => { MyGameData.dash?.FirstScreenAction(); });
+            this.AddAction("AAction", (a, b) => { MyGameData.dash?.AAction(); });
+            this.AddAction("BAction", (a, b) => { MyGameData.dash?.BAction(); });
+            this.AddAction("CAction", (a, b) => { MyGameData.dash?.CAction(); });
+            this.AddAction("DAction", (a, b) => { MyGameData.dash?.DAction(); });
+            this.AddAction("BrighnessUpAction", (a, b) => { MyGameData.dash?.BrighnessUpAction(); });
+            this.AddAction("BrighnessDownAction", (a, b) => { MyGameData.dash?.BrighnessDownAction(); });
+            this.AddAction("LedUpAction", (a, b) => { MyGameData.dash?.LedUpAction(); });
+            this.AddAction("LedDownAction", (a, b) => { MyGameData.dash?.LedDownAction(); });
+            this.AddAction("ClutchModeAction", (a, b) => { MyGameData.dash?.ClutchModeAction(); });
+            this.AddAction("BitepointUpAction", (a, b) => { MyGameData.dash?.BitepointUpAction(); });
+            this.AddAction("BitepointDownAction", (a, b) => { MyGameData.dash?.BitepointDownAction(); });
+            this.AddAction("OptionModeAction", (a, b) => { MyGameData.dash?.OptionModeAction(); });
 
-            this.AddAction("ddu_NextDashAction", (a, b) => { MyGameData.ddu_dash.NextDashAction(); });
-            this.AddAction("ddu_PreviousDashAction", (a, b) => { MyGameData.ddu_dash.PreviousDashAction(); });
-            this.AddAction("ddu_NextScreenAction", (a, b) => { MyGameData.ddu_dash.NextScreenAction(); });
-            this.AddAction("ddu_PreviousScreenAction", (a, b) => { MyGameData.ddu_dash.PreviousScreenAction(); });
-            this.AddAction("ddu_FirstScreenAction", (a, b) => { MyGameData.ddu_dash.FirstScreenAction(); });
-            this.AddAction("ddu_AAction", (a, b) => { MyGameData.ddu_dash.AAction(); });
-            this.AddAction("ddu_BAction", (a, b) => { MyGameData.ddu_dash.BAction(); });
-            this.AddAction("ddu_CAction", (a, b) => { MyGameData.ddu_dash.CAction(); });
-            this.AddAction("ddu_DAction", (a, b) => { MyGameData.ddu_dash.DAction(); });
-            this.AddAction("ddu_BrighnessUpAction", (a, b) => { MyGameData.ddu_dash.BrighnessUpAction(); });
-            this.AddAction("ddu_BrighnessDownAction", (a, b) => { MyGameData.ddu_dash.BrighnessDownAction(); });
-            this.AddAction("ddu_LedUpAction", (a, b) => { MyGameData.ddu_dash.LedUpAction(); });
-            this.AddAction("ddu_LedDownAction", (a, b) => { MyGameData.ddu_dash.LedDownAction(); });
+            this.AddAction("ddu_NextDashAction", (a, b) => { MyGameData.ddu_dash?.NextDashAction(); });
+            this.AddAction("ddu_PreviousDashAction", (a, b) => { MyGameData.ddu_dash?.PreviousDashAction(); });
+            this.AddAction("ddu_NextScreenAction", (a, b) => { MyGameData.ddu_dash?.NextScreenAction(); });
+            this.AddAction("ddu_PreviousScreenAction", (a, b) => { MyGameData.ddu_dash?.PreviousScreenAction(); });
+            this.AddAction("ddu_FirstScreenAction", (a, b) => { MyGameData.ddu_dash?.FirstScreenAction(); });
+            this.AddAction("ddu_AAction", (a, b) => { MyGameData.ddu_dash?.AAction(); });
+            this.AddAction("ddu_BAction", (a, b) => { MyGameData.ddu_dash?.BAction(); });
+            this.AddAction("ddu_CAction", (a, b) => { MyGameData.ddu_dash?.CAction(); });
+            this.AddAction("ddu_DAction", (a, b) => { MyGameData.ddu_dash?.DAction(); });
+            this.AddAction("ddu_BrighnessUpAction", (a, b) => { MyGameData.ddu_dash?.BrighnessUpAction(); });
+            this.AddAction("ddu_BrighnessDownAction", (a, b) => { MyGameData.ddu_dash?.BrighnessDownAction(); });
+            this.AddAction("ddu_LedUpAction", (a, b) => { MyGameData.ddu_dash?.LedUpAction(); });
+            this.AddAction("ddu_LedDownAction", (a, b) => { MyGameData.ddu_dash?.LedDownAction(); });
 
-            this.AddAction("xf1u_LedUpAction", (a, b) => { MyGameData.xf1u_usb.LedUpAction(); });
-            this.AddAction("xf1u_LedDownAction", (a, b) => { MyGameData.xf1u_usb.LedDownAction(); });
+            this.AddAction("xf1u_LedUpAction", (a, b) => { MyGameData.xf1u_usb?.LedUpAction(); });
+            this.AddAction("xf1u_LedDownAction", (a, b) => { MyGameData.xf1u_usb?.LedDownAction(); });
         }
     }
 }

@@ -368,10 +368,10 @@ namespace Taltavio.PluginSimBridge
                 libusbWindows.libusb_close(this.lib_usb_handle);
                 this.lib_usb_handle = IntPtr.Zero;
                 this.lib_usb_dev = IntPtr.Zero;
-                libusbWindows.libusb_exit(context);
-                libusbWindows.Dispose();
-                libusbWindows = null;
             }
+            libusbWindows.libusb_exit(context);
+            libusbWindows.Dispose();
+            libusbWindows = null;
 
             version_info.Content = "";
             updata_bar.Value = 0;
@@ -414,6 +414,12 @@ namespace Taltavio.PluginSimBridge
         private void Update_Click(object sender, RoutedEventArgs e)
         {
             string s = bin_textBox.Text;
+            // An update still running is stopped before a new one starts.
+            if (fwUpdateThread != null)
+            {
+                update_while_flag = false;
+                MyGameData.JoinThread(fwUpdateThread);
+            }
             updata_status = UPDATA_Status.init;
 
             // The firmware update path is USB only; BLE connections are refused here.
