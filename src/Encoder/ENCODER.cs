@@ -168,7 +168,7 @@ namespace Encoder
 
                         curr = Convert.ToUInt16((s[2 * j1 + 1] << 8) + s[2 * j1]);
 
-                        j1 = (Int32)(j1 + 1);
+                        j1 = j1 + 1;
                         // Look-ahead read; the last pixel of the chunk has none, and j2 is then
                         // not used.
                         if (j1 < unpack_counter)
@@ -237,7 +237,7 @@ namespace Encoder
                         hash2 = HASH(j2);
 
                         /* 2.1.2 Check if current pixel is in the last 64 encoded pixels*/
-                        if ((pState.index[(int)hash1] == curr) && (pState.index[(int)hash2] == j2) && (j1 < unpack_counter))
+                        if ((pState.index[hash1] == curr) && (pState.index[hash2] == j2) && (j1 < unpack_counter))
                         {
 
                             pState.pOutBuffer[iOutLocalPtr] = (byte)(0xC0 | ((byte)(hash1 | (hash2 << 3))));
@@ -248,10 +248,10 @@ namespace Encoder
                         }
                         else
                         {
-                            pState.index[(int)hash1] = curr;
-                            dr = (int)(curr >> 11) - (int)(prev >> 11);
-                            dg = (int)((curr >> 5) & 0x3F) - (int)((prev >> 5) & 0x3F);
-                            db = (int)(curr & 0x1F) - (int)(prev & 0x1F);
+                            pState.index[hash1] = curr;
+                            dr = (curr >> 11) - (prev >> 11);
+                            dg = ((curr >> 5) & 0x3F) - ((prev >> 5) & 0x3F);
+                            db = (curr & 0x1F) - (prev & 0x1F);
 
                             /* 2.1.3 Check diff over previous pixel (-3, 2)*/
                             if ((dr > -3) && (dr < 2) && (dg > -3) && (dg < 2) && (db > -3) && (db < 2))

@@ -972,7 +972,7 @@ namespace Taltavio.PluginSimBridge
             {
                 if (this.lib_usb_handle != IntPtr.Zero)
                 {
-                    ret = libusbWindows.libusb_bulk_transfer(this.lib_usb_handle, (byte)0x05, buf, 64, out int pInt, 1000);
+                    ret = libusbWindows.libusb_bulk_transfer(this.lib_usb_handle, 0x05, buf, 64, out int pInt, 1000);
                 }
             }
             return ret;
@@ -989,7 +989,7 @@ namespace Taltavio.PluginSimBridge
             {
                 if (this.lib_usb_handle != IntPtr.Zero)
                 {
-                    ret = libusbWindows.libusb_bulk_transfer(this.lib_usb_handle, (byte)0x05, bytes, bytes.Length, out int pInt, 3000);
+                    ret = libusbWindows.libusb_bulk_transfer(this.lib_usb_handle, 0x05, bytes, bytes.Length, out int pInt, 3000);
                 }
             }
             return ret;
@@ -1017,7 +1017,7 @@ namespace Taltavio.PluginSimBridge
                     {
                         // Read on IN endpoint 0x84 with a 100 ms timeout, so the loop sees its
                         // flag when End stops it.
-                        Result ret = libusbWindows.libusb_bulk_transfer(this.lib_usb_handle, (byte)0x84, bytes, 64, out int pInt, 100);
+                        Result ret = libusbWindows.libusb_bulk_transfer(this.lib_usb_handle, 0x84, bytes, 64, out int pInt, 100);
 
                         if (ret == Result.Success)
                         {

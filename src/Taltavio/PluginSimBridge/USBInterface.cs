@@ -544,7 +544,7 @@ namespace Taltavio.PluginSimBridge
                     // bytes, which is zero-filled to 9. That makes 29 W_UCODE commands per page.
                     byte[] bs_page = swm32_bin_split_page_list[swm32s_page_index];
                     swm32_page_content_split_list = MyGameData.splitAry(bs_page, 9);
-                    byte[] content = (byte[])swm32_page_content_split_list[swm32s_ucode_index];
+                    byte[] content = swm32_page_content_split_list[swm32s_ucode_index];
                     int id = content.Count();
 
                     if (id < 9)
@@ -781,7 +781,7 @@ namespace Taltavio.PluginSimBridge
             Array.Copy(bytes, 0, buf, 1, bytes.Length);
             if (this.lib_usb_handle != IntPtr.Zero)
             {
-                ret = libusbWindows.libusb_bulk_transfer(this.lib_usb_handle, (byte)0x05, buf, 65, out int pInt, 0);
+                ret = libusbWindows.libusb_bulk_transfer(this.lib_usb_handle, 0x05, buf, 65, out int pInt, 0);
             }
 
             return ret;
@@ -800,7 +800,7 @@ namespace Taltavio.PluginSimBridge
             Array.Copy(bytes, 0, buf, 1, bytes.Length);
             if (this.lib_usb_handle != IntPtr.Zero)
             {
-                libusbWindows.libusb_bulk_transfer(this.lib_usb_handle, (byte)0x05, buf, 65, out int pInt, 0);
+                libusbWindows.libusb_bulk_transfer(this.lib_usb_handle, 0x05, buf, 65, out int pInt, 0);
             }
         }
 
@@ -814,7 +814,7 @@ namespace Taltavio.PluginSimBridge
             Array.Copy(bytes, 0, buf, 1, bytes.Length);
             if (this.lib_usb_handle != IntPtr.Zero)
             {
-                ret = libusbWindows.libusb_bulk_transfer(this.lib_usb_handle, (byte)0x05, buf, 65, out int pInt, 0);
+                ret = libusbWindows.libusb_bulk_transfer(this.lib_usb_handle, 0x05, buf, 65, out int pInt, 0);
             }
         }
 
@@ -842,7 +842,7 @@ namespace Taltavio.PluginSimBridge
                     {
                         // Blocking read on IN endpoint 0x84 with no timeout. The first byte of the
                         // 65 is dropped before the payload is parsed.
-                        Result ret = libusbWindows.libusb_bulk_transfer(this.lib_usb_handle, (byte)0x84, recv_buff, 65, out int pInt, 0);
+                        Result ret = libusbWindows.libusb_bulk_transfer(this.lib_usb_handle, 0x84, recv_buff, 65, out int pInt, 0);
 
                         if (ret == Result.Success)
                         {
@@ -1135,9 +1135,9 @@ namespace Taltavio.PluginSimBridge
                             length3 = data.Length;
                         }
                         Array.Copy(data, 0, this.flag_ledColorByte, 0, length3);
-                        Color flag1 = Color.FromArgb(255, (int)flag_ledColorByte[0], (int)flag_ledColorByte[1], (int)flag_ledColorByte[2]);
-                        Color flag2 = Color.FromArgb(255, (int)flag_ledColorByte[3], (int)flag_ledColorByte[4], (int)flag_ledColorByte[5]);
-                        Color flag3 = Color.FromArgb(255, (int)flag_ledColorByte[6], (int)flag_ledColorByte[7], (int)flag_ledColorByte[8]);
+                        Color flag1 = Color.FromArgb(255, flag_ledColorByte[0], flag_ledColorByte[1], flag_ledColorByte[2]);
+                        Color flag2 = Color.FromArgb(255, flag_ledColorByte[3], flag_ledColorByte[4], flag_ledColorByte[5]);
+                        Color flag3 = Color.FromArgb(255, flag_ledColorByte[6], flag_ledColorByte[7], flag_ledColorByte[8]);
 
                         int flag1_data = 0;
                         int flag2_data = 0;

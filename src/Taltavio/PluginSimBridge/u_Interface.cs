@@ -603,7 +603,7 @@ namespace Taltavio.PluginSimBridge
             Array.Copy(bytes, 0, buf, 1, bytes.Length);
             if (this.lib_usb_handle != IntPtr.Zero)
             {
-                ret = libusbWindows.libusb_bulk_transfer(this.lib_usb_handle, (byte)0x05, buf, 65, out int pInt, 1000);
+                ret = libusbWindows.libusb_bulk_transfer(this.lib_usb_handle, 0x05, buf, 65, out int pInt, 1000);
             }
 
             return ret;
@@ -634,7 +634,7 @@ namespace Taltavio.PluginSimBridge
                     {
                         // Read on IN endpoint 0x84 with a 100 ms timeout, so the loop sees its
                         // flag and End can join it. The first byte of the 65 is dropped.
-                        Result ret = libusbWindows.libusb_bulk_transfer(this.lib_usb_handle, (byte)0x84, recv_buff, 65, out int pInt, 100);
+                        Result ret = libusbWindows.libusb_bulk_transfer(this.lib_usb_handle, 0x84, recv_buff, 65, out int pInt, 100);
 
                         if (ret == Result.Success)
                         {
