@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Drawing;
 
 using System.Drawing.Imaging;
-using System.Collections;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System;
@@ -10,14 +9,12 @@ using System;
 namespace Taltavio.PluginSimBridge
 {
     /// <summary>
-    /// Compares two image files of the display size and groups differing pixels into rectangles.
+    /// Compares two image files pixel by pixel and groups differing pixels into rectangles.
     /// </summary>
     public class ImageDiffUtil : IDisposable
     {
         private Bitmap image1;
         private Bitmap image2;
-        private int fb_width = 480;
-        private int fb_height = 272;
 
         public ImageDiffUtil(string filename1, string filename2)
         {
@@ -44,9 +41,6 @@ namespace Taltavio.PluginSimBridge
 
 
 
-            BitArray bits = new BitArray(fb_width * fb_height);
-            bool[,] ArrayBit = new bool[fb_width, fb_height];
-            Bitmap bitmap_result = new Bitmap(fb_width, fb_height);
             List<Point> differentPixels = new List<Point>(); // This will hold the result
 
             for (int y = 0; y < minHeight; y++)
@@ -74,7 +68,6 @@ namespace Taltavio.PluginSimBridge
 
             image1.UnlockBits(img1Data);
             image2.UnlockBits(img2Data);
-            bitmap_result.Dispose();
             return differentPixels;
         }
 

@@ -139,11 +139,6 @@ namespace Taltavio.PluginSimBridge
                     // +1.00 s becomes 32868.
                     DataStruct.GameData_60Hz.data.performance = (uint)((double)pluginManager.GetPropertyValue("PersistantTrackerPlugin.SessionBestLiveDeltaSeconds") * 100 + 32768);
 
-                    double shiftPoint1 = (double)pluginManager.GetPropertyValue("DataCorePlugin.GameData.NewData.CarSettings_RPMShiftLight1");
-                    double shiftPoint2 = (double)pluginManager.GetPropertyValue("DataCorePlugin.GameData.NewData.CarSettings_RPMShiftLight2");
-                    double END = (double)pluginManager.GetPropertyValue("DataCorePlugin.GameData.NewData.CarSettings_RedLineDisplayedPercent") / 100;
-                    double END1 = (double)pluginManager.GetPropertyValue("DataCorePlugin.GameData.NewData.Rpms") / (double)pluginManager.GetPropertyValue("DataCorePlugin.GameData.NewData.MaxRpm");
-
                     DataStruct.GameData_10Hz_1.data.finish_lap = (uint)(int)pluginManager.GetPropertyValue("DataCorePlugin.GameData.NewData.CurrentLap");
                     DataStruct.GameData_10Hz_1.data.total_lap = (uint)(int)pluginManager.GetPropertyValue("DataCorePlugin.GameData.NewData.TotalLaps");
                     // Seconds and Minutes are TimeSpan parts, not totals, so a time of an hour or

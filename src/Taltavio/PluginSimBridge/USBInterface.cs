@@ -483,7 +483,6 @@ namespace Taltavio.PluginSimBridge
                                 telink_825x_data_packet_index = 0;
                                 int content_length = 16;
                                 telink_bin_content_split_list = MyGameData.splitAry(datas, content_length);
-                                int crc_code = telink_crc16(datas);
                                 // The last 16-byte packet is filled with 0xFF so every packet has
                                 // the same length.
                                 byte[] apend = new byte[content_length - telink_bin_content_split_list.Last().Length];
@@ -624,8 +623,6 @@ namespace Taltavio.PluginSimBridge
                     dst[dst.Count() - 2] = (byte)(crc_code & 0xff);
                     dst[dst.Count() - 1] = (byte)((crc_code >> 8) & 0xff);
                     OtaWrite(dst);
-
-                    byte[] nil = { usb_cmd[1], l[0], usb_cmd[2], l[1] };
 
                     // A packet index advances only when the device echoes its low and high bytes
                     // back. Otherwise the same packet is resent on the next loop.
@@ -808,13 +805,12 @@ namespace Taltavio.PluginSimBridge
         {
             byte[] salt = { 0x09, 0x08, 0x07, 0x06, 0x05, 0x04, 0x03, 0x02, 0x01, 0x00 };
             bytes = salt.Concat(bytes).ToArray();
-            Result ret = Result.Other;
             byte[] buf = new byte[65];
             buf[0] = 0x14;
             Array.Copy(bytes, 0, buf, 1, bytes.Length);
             if (this.lib_usb_handle != IntPtr.Zero)
             {
-                ret = libusbWindows.libusb_bulk_transfer(this.lib_usb_handle, 0x05, buf, 65, out int pInt, 0);
+                libusbWindows.libusb_bulk_transfer(this.lib_usb_handle, 0x05, buf, 65, out int pInt, 0);
             }
         }
 
