@@ -59,7 +59,7 @@ namespace bluetoothLE
 
         /// <summary>
         /// The OTA channel uses this one characteristic for both writing and notifications (see
-        /// SetOpteron).
+        /// SetCharacteristic).
         /// </summary>
         public static Guid ble_ota_characteristics_guid = new Guid("00010203-0405-0607-0809-0a0b0c0d2b12");
         public static Guid ble_ota_service_guid = new Guid("00010203-0405-0607-0809-0a0b0c0d1912");
@@ -377,13 +377,13 @@ namespace bluetoothLE
                                 if (service.Uuid.Equals(ble_hid_service_guid)) {
                                     CurrentHidService = service;
 
-                                    SetOpteron(CurrentHidService.GetCharacteristics(ble_tx_characteristics_guid)[0]);
-                                    SetOpteron(CurrentHidService.GetCharacteristics(ble_rx_characteristics_guid)[0]);
+                                    SetCharacteristic(CurrentHidService.GetCharacteristics(ble_tx_characteristics_guid)[0]);
+                                    SetCharacteristic(CurrentHidService.GetCharacteristics(ble_rx_characteristics_guid)[0]);
 
                                 }
                                 else if (service.Uuid.Equals(ble_ota_service_guid)) {
                                     CurrentOtaService = service;
-                                    SetOpteron(CurrentOtaService.GetCharacteristics(ble_ota_characteristics_guid)[0]);
+                                    SetCharacteristic(CurrentOtaService.GetCharacteristics(ble_ota_characteristics_guid)[0]);
                                 }
                                 else {
                                     service.Dispose();
@@ -400,7 +400,7 @@ namespace bluetoothLE
         /// Stores the characteristic in the field that matches its UUID. Non-matching UUIDs are
         /// only logged.
         /// </summary>
-        private void SetOpteron(GattCharacteristic gattCharacteristic) {
+        private void SetCharacteristic(GattCharacteristic gattCharacteristic) {
             SimHub.Logging.Current.Info($"  Get gatt <{gattCharacteristic.Uuid.ToString()}>");
 
             if (gattCharacteristic.Uuid.Equals(ble_tx_characteristics_guid)) {

@@ -83,14 +83,14 @@ namespace Taltavio.PluginSimBridge
 
                     if (curGame == "RFactor2")
                     {
-                        uint Temp = (uint)(double)pluginManager.GetPropertyValue("DataCorePlugin.GameData.NewData.TyreTemperatureFrontLeft");
-                        uint Temp2 = (uint)(double)pluginManager.GetPropertyValue("DataCorePlugin.GameData.NewData.TyreTemperatureFrontRight");
-                        uint Temp3 = (uint)(double)pluginManager.GetPropertyValue("DataCorePlugin.GameData.NewData.TyreTemperatureRearLeft");
-                        uint Temp4 = (uint)(double)pluginManager.GetPropertyValue("DataCorePlugin.GameData.NewData.TyreTemperatureRearRight");
+                        uint fl_temp = (uint)(double)pluginManager.GetPropertyValue("DataCorePlugin.GameData.NewData.TyreTemperatureFrontLeft");
+                        uint fr_temp = (uint)(double)pluginManager.GetPropertyValue("DataCorePlugin.GameData.NewData.TyreTemperatureFrontRight");
+                        uint rl_temp = (uint)(double)pluginManager.GetPropertyValue("DataCorePlugin.GameData.NewData.TyreTemperatureRearLeft");
+                        uint rr_temp = (uint)(double)pluginManager.GetPropertyValue("DataCorePlugin.GameData.NewData.TyreTemperatureRearRight");
 
                         // For rFactor2, tyre temperatures are capped at 1023. Other games are sent
                         // without a cap.
-                        if (Temp >= 1023)
+                        if (fl_temp >= 1023)
                         {
                             DataStruct.GameData_60Hz.data.fl_tire_temp = 1023U;
                         }
@@ -99,7 +99,7 @@ namespace Taltavio.PluginSimBridge
                             DataStruct.GameData_60Hz.data.fl_tire_temp = (uint)(double)pluginManager.GetPropertyValue("DataCorePlugin.GameData.NewData.TyreTemperatureFrontLeft");
                         }
 
-                        if (Temp2 >= 1023)
+                        if (fr_temp >= 1023)
                         {
                             DataStruct.GameData_60Hz.data.fr_tire_temp = 1023U;
                         }
@@ -108,7 +108,7 @@ namespace Taltavio.PluginSimBridge
                             DataStruct.GameData_60Hz.data.fr_tire_temp = (uint)(double)pluginManager.GetPropertyValue("DataCorePlugin.GameData.NewData.TyreTemperatureFrontRight");
                         }
 
-                        if (Temp3 >= 1023)
+                        if (rl_temp >= 1023)
                         {
                             DataStruct.GameData_60Hz.data.rl_tire_temp = 1023U;
                         }
@@ -117,7 +117,7 @@ namespace Taltavio.PluginSimBridge
                             DataStruct.GameData_60Hz.data.rl_tire_temp = (uint)(double)pluginManager.GetPropertyValue("DataCorePlugin.GameData.NewData.TyreTemperatureRearLeft");
                         }
 
-                        if (Temp4 >= 1023)
+                        if (rr_temp >= 1023)
                         {
                             DataStruct.GameData_60Hz.data.rr_tire_temp = 1023U;
                         }

@@ -544,9 +544,9 @@ namespace Taltavio.PluginSimBridge
                     byte[] bs_page = swm32_bin_split_page_list[swm32s_page_index];
                     swm32_page_content_split_list = MyGameData.splitAry(bs_page, 9);
                     byte[] content = swm32_page_content_split_list[swm32s_ucode_index];
-                    int id = content.Count();
+                    int length = content.Count();
 
-                    if (id < 9)
+                    if (length < 9)
                     {
                         byte[] ret = new byte[9 - content.Count()];
                         for (int i = 0; i < ret.Length; i++)
@@ -563,7 +563,7 @@ namespace Taltavio.PluginSimBridge
                     string str = Encoding.Default.GetString(data);
                     // The leading length character is the real byte count plus 0x20, measured
                     // before padding. Example: 9 bytes give ')' and 4 bytes give '$'.
-                    byte[] havetoadd = { (byte)(id + 0x20) };
+                    byte[] havetoadd = { (byte)(length + 0x20) };
                     string get_length = Encoding.ASCII.GetString(havetoadd);
                     str = get_length + str + " " + checksum;
                     // The command byte is followed by the chunk index within the page as a
